@@ -47,7 +47,7 @@ namespace AchievementProgress
         private void OnDestroy()
         {
             // Removes only the patches registered under PluginGUID.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGUID);
         }
 
         // ---- helpers estáticos ----
