@@ -264,12 +264,13 @@ namespace AchievementProgress.Core
             if (tracked == null) return 0;
             if (DirectionalProgress.IsDirectionalAchievement(tracked))
             {
-                // Only direction goals are counted, not the no-map modifier row, so this can be
-                // one lower than the rows GetIncompleteGoals lists.
+                // Pending directions share one line, so they count as one row. The no-map
+                // modifier row is not counted, so this can be one lower than the rows
+                // GetIncompleteGoals lists.
                 int n = 0;
                 foreach (var sg in tracked.StatGoals)
                     if (GetStat(sg.Stat) < sg.Target) n++;
-                return n;
+                return Mathf.Min(n, 1);
             }
 
             if (tracked.Kind == ProgressKind.Meta)

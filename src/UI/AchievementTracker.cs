@@ -48,6 +48,8 @@ namespace AchievementProgress.UI
 
         private readonly List<TrackedAchievement> _pickerList = new List<TrackedAchievement>(128);
         private readonly List<PinBlock> _pinBlocks = new List<PinBlock>(3);
+        /// <summary>Screen rects of the × buttons from the last draw, so a click on them never starts a drag.</summary>
+        private readonly List<Rect> _unpinRects = new List<Rect>(3);
 
         private bool _dragging;
         private bool _dragMoved;
@@ -326,6 +328,7 @@ namespace AchievementProgress.UI
 
         private void DrawPinnedContent(Rect contentRect, bool pauseMenuOpen)
         {
+            _unpinRects.Clear();
             if (_pinBlocks.Count == 0)
             {
                 GUI.Label(
@@ -365,6 +368,7 @@ namespace AchievementProgress.UI
                 if (pauseMenuOpen)
                 {
                     Rect unpinRect = new Rect(rowRect.xMax - UnpinSize - 2f, rowRect.y + 1f, UnpinSize, UnpinSize);
+                    _unpinRects.Add(new Rect(contentRect.x - _bodyScroll.x + unpinRect.x, contentRect.y - _bodyScroll.y + unpinRect.y, UnpinSize, UnpinSize));
                     if (GUI.Button(unpinRect, "×", _unpinButtonStyle))
                     {
                         PinnedAchievements.Unpin(block.Id);
@@ -875,6 +879,12 @@ namespace AchievementProgress.UI
                 }
 
                 if (ignoreC.width > 1f && ignoreC.Contains(e.mousePosition))
+                {
+                    return;
+                }
+
+                // The × buttons are exempt for the same reason.
+                if (_unpinRects.Exists(r => r.Contains(e.mousePosition)))
                 {
                     return;
                 }
