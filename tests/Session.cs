@@ -32,6 +32,14 @@ public sealed class Session : IDisposable
         Run(lines);
     }
 
+    /// <summary>A session whose world holds those achievements, started.</summary>
+    public static Session Started(params string[] achievements)
+    {
+        var s = new Session(achievements);
+        s.Run("start");
+        return s;
+    }
+
     /// <summary>Runs the commands and returns what they printed.</summary>
     public string Run(params string[] lines)
     {

@@ -9,12 +9,7 @@ public sealed class ToastTests : IDisposable
 {
     private Session _s;
 
-    private Session Start(params string[] achievements)
-    {
-        _s = new Session(achievements);
-        _s.Run("start");
-        return _s;
-    }
+    private Session Start(params string[] achievements) => _s = Session.Started(achievements);
 
     public void Dispose() => _s?.Dispose();
 
@@ -179,20 +174,16 @@ public sealed class ToastTests : IDisposable
     {
         // Deaths rise while notifications are off, so the baseline stays behind; a rise of the met Jumps goal
         // then toasts that gap only when the hide-completed check is off.
-        string[] play = { "setstat Jumps 10", "start", "", "stat Deaths 2", "", "stat Jumps 1", "wait 3.5" };
         foreach (bool hide in new[] { true, false })
         {
-            var s = new Session("achievement Counter Contador stat:Jumps=10 stat:Deaths=5");
-            _s = s;
-            s.Run(play[0], play[1]);
+            using var s = new Session("achievement Counter Contador stat:Jumps=10 stat:Deaths=5", "setstat Jumps 10", "start");
             ModConfig.HideCompletedRequirements.Value = hide;
             ModConfig.EnableNotifications.Value = false;
-            s.Run(play[3]);
+            s.Run("stat Deaths 2");
             ModConfig.EnableNotifications.Value = true;
-            string output = s.Run(play[5], play[6]);
+            string output = s.Run("stat Jumps 1", "wait 3.5");
             if (hide) Assert.Equal(0, Toasts(output));
             else Assert.Contains("TOAST Contador | +2  ·  12 / 15", output);
-            s.Dispose();
         }
     }
 

@@ -12,12 +12,7 @@ public sealed class TrackerTests : IDisposable
     private static readonly string Cfg = Path.Combine(Session.ConfigDir, "com.prideza.achievementprogress.cfg");
     private Session _s;
 
-    private Session Start(params string[] achievements)
-    {
-        _s = new Session(achievements);
-        _s.Run("start");
-        return _s;
-    }
+    private Session Start(params string[] achievements) => _s = Session.Started(achievements);
 
     public void Dispose() => _s?.Dispose();
 
