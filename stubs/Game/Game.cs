@@ -153,7 +153,7 @@ public class PlayerProfile
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 
     public class UnlockMsg
     {

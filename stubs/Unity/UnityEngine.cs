@@ -19,11 +19,7 @@ namespace UnityEngine
             if (target is GameObject go) go.Persistent = true;
         }
 
-        public static void Destroy(Object obj)
-        {
-            if (obj is GameObject go) go.DestroyNow();
-            else if (obj is Component c) c.gameObject.RemoveComponent(c);
-        }
+        public static void Destroy(GameObject obj) => obj.DestroyNow();
 
         /// <summary>Clones the original's GameObject and its components under parent; references between the
         /// original's own components are pointed at their clones.</summary>
@@ -110,12 +106,6 @@ namespace UnityEngine
             foreach (var c in Components)
                 if (c is T found) return found;
             return null;
-        }
-
-        internal void RemoveComponent(Component c)
-        {
-            Components.Remove(c);
-            if (c is Behaviour b) FrameDriver.Invoke(b, "OnDestroy");
         }
 
         internal void DestroyNow()
