@@ -84,6 +84,14 @@ public sealed class TrackerTests : IDisposable
         Assert.Contains("Enciclopedia  (1/10)\n• I2\n• I3\n• I4\n• I5\n• I6\n• I7\n• I8\n• I9\n…y 1 más\n", panel);
         Assert.Contains("Saltarín  (0/2)\n• Jumps  3/100\n• Deaths\n", panel);
         Assert.Contains("Maestro  (1/2)\n• Segundo", panel);
+
+        // In the pause menu the overflowing body's scrollbar takes its click; the panel doesn't start a drag.
+        s.Run("pause on", "wait 0.2");
+        var r = Session.PanelRect;
+        float header = Session.Drawn("LABEL").First(d => Session.Text(d).StartsWith("Enciclopedia")).Rect.y;
+        s.Run($"click {r.xMax - 16} {r.yMax - 52}");
+        Assert.True(Session.Drawn("LABEL").First(d => Session.Text(d).StartsWith("Enciclopedia")).Rect.y < header);
+        Assert.Equal(r, Session.PanelRect);
     }
 
     [Fact]
@@ -168,7 +176,7 @@ public sealed class TrackerTests : IDisposable
     public void DraggingInThePauseMenuSavesTheSpotWhichTheCfgRestoresAndResetReturnsToTheAnchor()
     {
         var s = Start("achievement Jumper Saltarín stat:Jumps=100");
-        s.Run("pause on");
+        s.Run("pause on", "wait 0.2");
         var anchor = Session.PanelRect;
         s.Run($"drag {anchor.x + 100} {anchor.y + 10} {anchor.x - 300} {anchor.y + 310}");
         Assert.Equal((anchor.x - 400, anchor.y + 300), (Session.PanelRect.x, Session.PanelRect.y));
@@ -191,7 +199,7 @@ public sealed class TrackerTests : IDisposable
     public void APressWithoutMovementSavesNothingAndADragStaysOnTheScreen()
     {
         var s = Start("achievement Jumper Saltarín stat:Jumps=100");
-        s.Run("pause on");
+        s.Run("pause on", "wait 0.2");
         var r = Session.PanelRect;
         s.Run($"drag {r.x + 100} {r.y + 10} {r.x + 100} {r.y + 10}");
         Assert.False(ModConfig.IndicatorUseCustomPosition.Value);

@@ -48,8 +48,8 @@ namespace AchievementProgress.UI
 
         private readonly List<TrackedAchievement> _pickerList = new List<TrackedAchievement>(128);
         private readonly List<PinBlock> _pinBlocks = new List<PinBlock>(3);
-        /// <summary>Screen rects of the × buttons from the last draw, so a click on them never starts a drag.</summary>
-        private readonly List<Rect> _unpinRects = new List<Rect>(3);
+        /// <summary>Screen rects of the × buttons and the body's scrollbar from the last draw, so a click on them never starts a drag.</summary>
+        private readonly List<Rect> _noDragRects = new List<Rect>(4);
 
         private bool _dragging;
         private bool _dragMoved;
@@ -328,7 +328,7 @@ namespace AchievementProgress.UI
 
         private void DrawPinnedContent(Rect contentRect, bool pauseMenuOpen)
         {
-            _unpinRects.Clear();
+            _noDragRects.Clear();
             if (_pinBlocks.Count == 0)
             {
                 GUI.Label(
@@ -344,12 +344,18 @@ namespace AchievementProgress.UI
             {
                 contentHeight += 26f;
                 // Each block is a 26 px header row, the wrapped goals, then 10 px of spacing. This
-                // must match the layout loop below, or the scroll range is wrong.
-                contentHeight += _labelStyle.CalcHeight(new GUIContent(block.Goals), contentRect.width - 8f) + 10f;
+                // must match the layout loop below, or the scroll range is wrong: the goals are
+                // measured at its width, viewRect.width - 4 (viewRect is 16 px narrower).
+                contentHeight += _labelStyle.CalcHeight(new GUIContent(block.Goals), contentRect.width - 20f) + 10f;
             }
 
             // 16 px is left for the vertical scrollbar so the wrapped text doesn't run under it.
             Rect viewRect = new Rect(0f, 0f, contentRect.width - 16f, Mathf.Max(contentRect.height, contentHeight));
+            if (viewRect.height > contentRect.height)
+            {
+                _noDragRects.Add(new Rect(contentRect.xMax - 16f, contentRect.y, 16f, contentRect.height));
+            }
+
             _bodyScroll = GUI.BeginScrollView(contentRect, _bodyScroll, viewRect);
 
             float y = 2f;
@@ -368,7 +374,7 @@ namespace AchievementProgress.UI
                 if (pauseMenuOpen)
                 {
                     Rect unpinRect = new Rect(rowRect.xMax - UnpinSize - 2f, rowRect.y + 1f, UnpinSize, UnpinSize);
-                    _unpinRects.Add(new Rect(contentRect.x - _bodyScroll.x + unpinRect.x, contentRect.y - _bodyScroll.y + unpinRect.y, UnpinSize, UnpinSize));
+                    _noDragRects.Add(new Rect(contentRect.x - _bodyScroll.x + unpinRect.x, contentRect.y - _bodyScroll.y + unpinRect.y, UnpinSize, UnpinSize));
                     if (GUI.Button(unpinRect, "×", _unpinButtonStyle))
                     {
                         PinnedAchievements.Unpin(block.Id);
@@ -883,8 +889,8 @@ namespace AchievementProgress.UI
                     return;
                 }
 
-                // The × buttons are exempt for the same reason.
-                if (_unpinRects.Exists(r => r.Contains(e.mousePosition)))
+                // The × buttons and the body's scrollbar are exempt for the same reason.
+                if (_noDragRects.Exists(r => r.Contains(e.mousePosition)))
                 {
                     return;
                 }

@@ -142,11 +142,21 @@ namespace UnityEngine
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
-        /// <summary>Controls until EndScrollView are placed relative to position, shifted by the scroll.</summary>
+        /// <summary>Controls until EndScrollView are placed relative to position, shifted by the scroll. When the view
+        /// is taller than position, a 16 px vertical scrollbar on its right takes an unused MouseDown and pages toward it.</summary>
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
             ScrollStack.Push((_offset, _clip));
             var screen = ToScreen(position);
+            var e = Event.current;
+            if (viewRect.height > position.height && e?.type == EventType.MouseDown
+                && new Rect(screen.xMax - 16f, screen.y, 16f, screen.height).Contains(e.mousePosition))
+            {
+                float thumbY = screen.y + scrollPosition.y / viewRect.height * screen.height;
+                float page = e.mousePosition.y < thumbY ? -position.height : position.height;
+                scrollPosition.y = Math.Clamp(scrollPosition.y + page, 0f, viewRect.height - position.height);
+                e.Use();
+            }
             _clip = Intersect(_clip, screen);
             _offset = new Vector2(screen.x - scrollPosition.x, screen.y - scrollPosition.y);
             return scrollPosition;
