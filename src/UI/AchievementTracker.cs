@@ -17,7 +17,7 @@ namespace AchievementProgress.UI
         /// </summary>
         private const int MaxGoalRowsPerPin = 8;
         private const float RowIconSize = 32f;
-        private const float HeaderBtn = 22f;
+        private const float ToolbarBtn = 22f;
         private const float UnpinSize = 22f;
         private const float MaxPanelHeight = 420f;
 
@@ -47,7 +47,7 @@ namespace AchievementProgress.UI
         private readonly List<IncompleteGoal> _goalBuffer = new List<IncompleteGoal>(16);
 
         private readonly List<TrackedAchievement> _pickerList = new List<TrackedAchievement>(128);
-        private readonly List<PinBlock> _pinBlocks = new List<PinBlock>(3);
+        private readonly List<PinBlock> _pinBlocks = new List<PinBlock>(PinnedAchievements.MaxPins);
         /// <summary>Screen rects of the × buttons and the body's scrollbar from the last draw, so a click on them never starts a drag.</summary>
         private readonly List<Rect> _noDragRects = new List<Rect>(4);
 
@@ -176,18 +176,18 @@ namespace AchievementProgress.UI
             if (pauseMenuOpen)
             {
                 // Buttons sit 6 px above the panel's bottom edge.
-                float tbY = posY + height - HeaderBtn - 6f;
-                closeRect = new Rect(posX + 10f, tbY, HeaderBtn, HeaderBtn);
+                float tbY = posY + height - ToolbarBtn - 6f;
+                closeRect = new Rect(posX + 10f, tbY, ToolbarBtn, ToolbarBtn);
                 if (_pickerOpen)
                 {
                     // Close spans 38..110 from the panel's left and reset starts at 116. Both
                     // layouts end 6 px from the right edge.
-                    listBtnRect = new Rect(posX + 10f + HeaderBtn + 6f, tbY, 72f, HeaderBtn);
-                    resetRect = new Rect(posX + 10f + HeaderBtn + 84f, tbY, width - HeaderBtn - 100f, HeaderBtn);
+                    listBtnRect = new Rect(posX + 10f + ToolbarBtn + 6f, tbY, 72f, ToolbarBtn);
+                    resetRect = new Rect(posX + 10f + ToolbarBtn + 84f, tbY, width - ToolbarBtn - 100f, ToolbarBtn);
                 }
                 else
                 {
-                    resetRect = new Rect(posX + 10f + HeaderBtn + 6f, tbY, width - HeaderBtn - HeaderBtn, HeaderBtn);
+                    resetRect = new Rect(posX + 10f + ToolbarBtn + 6f, tbY, width - ToolbarBtn - ToolbarBtn, ToolbarBtn);
                 }
             }
 
@@ -198,16 +198,16 @@ namespace AchievementProgress.UI
             // dragged.
             if (pauseMenuOpen)
             {
-                float tbY = posY + height - HeaderBtn - 6f;
-                closeRect = new Rect(posX + 10f, tbY, HeaderBtn, HeaderBtn);
+                float tbY = posY + height - ToolbarBtn - 6f;
+                closeRect = new Rect(posX + 10f, tbY, ToolbarBtn, ToolbarBtn);
                 if (_pickerOpen)
                 {
-                    listBtnRect = new Rect(posX + 10f + HeaderBtn + 6f, tbY, 72f, HeaderBtn);
-                    resetRect = new Rect(posX + 10f + HeaderBtn + 84f, tbY, width - HeaderBtn - 100f, HeaderBtn);
+                    listBtnRect = new Rect(posX + 10f + ToolbarBtn + 6f, tbY, 72f, ToolbarBtn);
+                    resetRect = new Rect(posX + 10f + ToolbarBtn + 84f, tbY, width - ToolbarBtn - 100f, ToolbarBtn);
                 }
                 else
                 {
-                    resetRect = new Rect(posX + 10f + HeaderBtn + 6f, tbY, width - HeaderBtn - HeaderBtn, HeaderBtn);
+                    resetRect = new Rect(posX + 10f + ToolbarBtn + 6f, tbY, width - ToolbarBtn - ToolbarBtn, ToolbarBtn);
                 }
             }
 
@@ -843,9 +843,9 @@ namespace AchievementProgress.UI
             ref float posY,
             float width,
             float height,
-            Rect ignoreA,
-            Rect ignoreB,
-            Rect ignoreC)
+            Rect closeRect,
+            Rect listBtnRect,
+            Rect resetRect)
         {
             // Leaving the pause menu mid-drag ends the drag, so the position is saved rather than
             // left half-moved.
@@ -874,17 +874,17 @@ namespace AchievementProgress.UI
                 // Clicks on the toolbar buttons must not start a drag, or e.Use() would consume
                 // the click before GUI.Button sees it. Rects left at default have zero width and
                 // are skipped.
-                if (ignoreA.width > 1f && ignoreA.Contains(e.mousePosition))
+                if (closeRect.width > 1f && closeRect.Contains(e.mousePosition))
                 {
                     return;
                 }
 
-                if (ignoreB.width > 1f && ignoreB.Contains(e.mousePosition))
+                if (listBtnRect.width > 1f && listBtnRect.Contains(e.mousePosition))
                 {
                     return;
                 }
 
-                if (ignoreC.width > 1f && ignoreC.Contains(e.mousePosition))
+                if (resetRect.width > 1f && resetRect.Contains(e.mousePosition))
                 {
                     return;
                 }
