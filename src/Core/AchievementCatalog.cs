@@ -61,14 +61,14 @@ namespace AchievementProgress.Core
 
                     foreach (var goal in tracked.StatGoals)
                     {
-                        if (!_byStat.TryGetValue(goal.Stat, out var list2))
+                        if (!_byStat.TryGetValue(goal.Stat, out var withStat))
                         {
-                            list2 = new List<TrackedAchievement>();
-                            _byStat[goal.Stat] = list2;
+                            withStat = new List<TrackedAchievement>();
+                            _byStat[goal.Stat] = withStat;
                         }
                         // An achievement is listed once per stat, even when several of its goals
                         // use the same stat.
-                        if (!list2.Contains(tracked)) list2.Add(tracked);
+                        if (!withStat.Contains(tracked)) withStat.Add(tracked);
                     }
 
                     foreach (var dg in tracked.DictGoals)
@@ -76,12 +76,12 @@ namespace AchievementProgress.Core
                         // Keys join channel and item name, e.g. Enemy with "boar" becomes
                         // "Enemy:boar", and lookups ignore case.
                         string k = DictMapKey(dg.Channel, dg.Key);
-                        if (!_byDictKey.TryGetValue(k, out var list2))
+                        if (!_byDictKey.TryGetValue(k, out var withKey))
                         {
-                            list2 = new List<TrackedAchievement>();
-                            _byDictKey[k] = list2;
+                            withKey = new List<TrackedAchievement>();
+                            _byDictKey[k] = withKey;
                         }
-                        if (!list2.Contains(tracked)) list2.Add(tracked);
+                        if (!withKey.Contains(tracked)) withKey.Add(tracked);
                     }
                 }
             }
@@ -269,7 +269,7 @@ namespace AchievementProgress.Core
             return ach.m_id;
         }
 
-        public static UnityEngine.Sprite GetIcon(Achievement ach)
+        public static Sprite GetIcon(Achievement ach)
         {
             if (ach == null) return null;
             // The unlocked icon is used unless the achievement is a locked secret and both reveal

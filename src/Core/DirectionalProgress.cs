@@ -1,5 +1,4 @@
 using System.Text;
-using AchievementProgress.Config;
 using UnityEngine;
 
 namespace AchievementProgress.Core

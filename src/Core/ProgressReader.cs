@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AchievementProgress.Config;
 using UnityEngine;
 
 namespace AchievementProgress.Core
@@ -165,7 +164,7 @@ namespace AchievementProgress.Core
             // false.
             foreach (var sg in tracked.StatGoals)
             {
-                if (EqualityComparer<PlayerStatType>.Default.Equals(sg.Stat, stat))
+                if (sg.Stat == stat)
                     return GetStat(stat) >= sg.Target;
             }
             return false;

@@ -134,7 +134,7 @@ namespace AchievementProgress.Core
                     WasStatGoalAlreadyComplete(tracked, stat, before))
                     continue;
 
-                // IncrementPlayerStat ya aplicó el valor; leemos el progreso real.
+                // IncrementStat/SetStat ya aplicaron el valor; leemos el progreso real.
                 Evaluate(tracked, Mathf.Max(0.01f, delta));
             }
         }
@@ -184,7 +184,7 @@ namespace AchievementProgress.Core
             if (tracked?.StatGoals == null) return false;
             foreach (var goal in tracked.StatGoals)
             {
-                if (!EqualityComparer<PlayerStatType>.Default.Equals(goal.Stat, stat)) continue;
+                if (goal.Stat != stat) continue;
                 return before >= goal.Target;
             }
             return false;

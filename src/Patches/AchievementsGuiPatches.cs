@@ -1,11 +1,9 @@
 using System;
 using System.Reflection;
 using AchievementProgress.Config;
-using AchievementProgress.Core;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace AchievementProgress.Patches
 {
@@ -44,7 +42,7 @@ namespace AchievementProgress.Patches
                 var label = statKey;
                 // Keys that parse as a PlayerStatType get the "$stat_" prefix so Localization can
                 // find them. Other keys are localized exactly as given.
-                if (System.Enum.TryParse(statKey, out PlayerStatType _))
+                if (Enum.TryParse(statKey, out PlayerStatType _))
                     label = "$stat_" + statKey;
 
                 var localized = label;

@@ -1,6 +1,5 @@
 using AchievementProgress.Core;
 using HarmonyLib;
-using UnityEngine;
 
 namespace AchievementProgress.Patches
 {

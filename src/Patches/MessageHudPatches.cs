@@ -257,14 +257,14 @@ namespace AchievementProgress.Patches
         private static float SafeGetStat(PlayerStatType stat)
         {
             try
-            { return Core.ProgressReader.GetStat(stat); }
+            { return ProgressReader.GetStat(stat); }
             catch { return 0f; }
         }
 
         private static float SafeGetDict(TrackedAchievement.DictChannel channel, string name)
         {
             try
-            { return Core.ProgressReader.GetDictAmount(channel, name); }
+            { return ProgressReader.GetDictAmount(channel, name); }
             catch { return 0f; }
         }
 
@@ -275,7 +275,7 @@ namespace AchievementProgress.Patches
         {
             try
             {
-                float after = Core.ProgressReader.GetStat(stat);
+                float after = ProgressReader.GetStat(stat);
                 ProgressWatcher.Instance?.EnqueueStatChange(stat, before, after);
             }
             catch (Exception ex)
@@ -288,7 +288,7 @@ namespace AchievementProgress.Patches
         {
             try
             {
-                float after = Core.ProgressReader.GetDictAmount(channel, name);
+                float after = ProgressReader.GetDictAmount(channel, name);
                 ProgressWatcher.Instance?.EnqueueDictChange(channel, name, before, after);
             }
             catch (Exception ex)

@@ -1,6 +1,5 @@
 using AchievementProgress.Config;
 using AchievementProgress.Core;
-using HarmonyLib;
 using UnityEngine;
 
 namespace AchievementProgress.UI
