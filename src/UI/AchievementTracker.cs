@@ -163,9 +163,7 @@ namespace AchievementProgress.UI
                 ? MaxPanelHeight
                 : Mathf.Clamp(EstimateContentHeight(pauseMenuOpen, width), 72f, MaxPanelHeight);
 
-            float posX;
-            float posY;
-            ResolvePosition(width, height, out posX, out posY);
+            ResolvePosition(width, height, out float posX, out float posY);
 
             // Reserves the bottom strip for the toolbar. Example: height 156 in pause leaves 156 -
             // 36 - 34 - 8 = 78 for content.
@@ -416,10 +414,7 @@ namespace AchievementProgress.UI
                     icon);
 
                 string title = AchievementCatalog.LocalizeNameForTracker(tracked.Source);
-                string statusLine;
-                bool complete;
-                bool canPin;
-                FormatPickerProgress(tracked, out statusLine, out complete, out canPin);
+                FormatPickerProgress(tracked, out string statusLine, out bool complete, out bool canPin);
 
                 GUI.Label(
                     new Rect(row.x + 42f, row.y + 3f, row.width - 110f, rowHeight - 6f),
@@ -469,11 +464,7 @@ namespace AchievementProgress.UI
                 return;
             }
 
-            float cur;
-            float total;
-            int done;
-            int totalN;
-            ProgressReader.GetProgress(tracked, out cur, out total, out done, out totalN);
+            ProgressReader.GetProgress(tracked, out float cur, out float total, out int done, out int totalN);
 
             // With several goals the count is shown, for example 3/5 with 2 left. Otherwise the
             // amount is shown when there is a target above 0.01.
@@ -582,11 +573,7 @@ namespace AchievementProgress.UI
                     continue;
                 }
 
-                int done;
-                int totalN;
-                float cur;
-                float target;
-                ProgressReader.GetProgress(tracked, out cur, out target, out done, out totalN);
+                ProgressReader.GetProgress(tracked, out float cur, out float target, out int done, out int totalN);
                 string title = AchievementCatalog.LocalizeNameForTracker(tracked.Source);
                 string header = "<color=#f5ecd7><b>" + title + "</b></color>";
                 // The header shows the count for any goal total, even a single goal, unlike the
@@ -994,8 +981,7 @@ namespace AchievementProgress.UI
 
             if (anchor == "belowhotbar" || anchor == "hotbar" || anchor == "below_equipment")
             {
-                Rect hotbarRect;
-                if (TryGetHotkeyBarScreenRect(out hotbarRect))
+                if (TryGetHotkeyBarScreenRect(out Rect hotbarRect))
                 {
                     posX = hotbarRect.x + (hotbarRect.width - width) * 0.5f + offX;
                     posY = hotbarRect.yMax + offY;
